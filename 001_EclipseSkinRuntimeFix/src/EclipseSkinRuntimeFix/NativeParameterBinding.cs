@@ -1,11 +1,7 @@
 using BepInEx;
 using BepInEx.Bootstrap;
-using HG;
-using HG.Reflection;
 using R2API;
 using RoR2;
-using RoR2.Artifacts;
-using RoR2.Networking;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -38,8 +38,9 @@ static class Program
             Host.Frame(0.1f);
             var bone = bodyRenderer.bones[1].localRotation;
             var anchor = bodyModel.transform.Find("ROOT/head").position;
+            var skinHead = bodyModel.transform.Find("AnglerRoot/AnglerBody/AnglerHead").position;
             Console.WriteLine("frame " + frame + ": body clip=" + clips.Clip + " " + bodyRenderer.bones[1].name + " rotation=(" + F(bone.x) + ", " + F(bone.y) + ", " + F(bone.z) + ", " + F(bone.w) + ")"
-                + " head anchor=(" + F(anchor.x) + ", " + F(anchor.y) + ", " + F(anchor.z) + ")");
+                + " head anchor=(" + F(anchor.x) + ", " + F(anchor.y) + ", " + F(anchor.z) + ") on AnglerHead=(" + F(skinHead.x) + ", " + F(skinHead.y) + ", " + F(skinHead.z) + ")");
         }
         Console.WriteLine("display wears " + displayRenderer.sharedMesh.name + " on " + displayRenderer.bones.Length + " bones, root bone " + displayRenderer.rootBone.name);
         Console.WriteLine("body wears " + bodyRenderer.sharedMesh.name + " on " + bodyRenderer.bones.Length + " bones, root bone " + bodyRenderer.rootBone.name);

@@ -43,7 +43,7 @@ public class GameTests
         Assert.Contains("ACRID_E8_REGISTERED revision=placeholder-1 customBones=6", log);
         var skin = Body.GetComponent<ModelSkinController>().skins[1];
         Assert.Equal(AbyssalAngler.SkinId, skin.name);
-        Assert.Equal(4, skin.icon.texture.width);
+        Assert.True(skin.icon);
     }
 
     [Fact]

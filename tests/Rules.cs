@@ -93,7 +93,7 @@ public class RuleTests
         float before = timing.Advance("walk", 0.1f);
         renderer.transform.position = renderer.transform.position + new Vector3(10, 0, 0);
         Assert.Equal(0.18f, (timing.Advance("walk", 0.1f) - before + 1) % 1, 4);
-        Assert.Equal(new V3(0, 2, 0).y, timing.RootOffset("walk", 0.5f).y);
+        Assert.Equal(2f, timing.RootOffset("walk", 0.5f).y);
         Assert.Equal(0f, timing.Advance("idle", 0.1f));
     }
 

@@ -98,7 +98,9 @@ namespace Eclipse.AdvancedSkins
             if (!HasNativeSnapshot) return;
             Prepare();
             if (worn == null) return;
-            var clipName = worn.Motion.Contains(source.Clip) ? source.Clip : worn.FallbackClip;
+            string wanted = source.Clip;
+            bool air = source.Airborne;
+            var clipName = worn.Motion.Contains(wanted) ? wanted : worn.FallbackClip;
             var clip = worn.Motion.Find(clipName);
             float phase;
             var offset = new V3();
@@ -117,12 +119,12 @@ namespace Eclipse.AdvancedSkins
             clip.Sample(phase, positions, rotations);
             positions[0] = positions[0] + offset;
             // A change of Airborne blends from the last pose.
-            if (posed && source.Airborne != airborne)
+            if (posed && air != airborne)
             {
                 blendPositions = (V3[])posePositions.Clone(); blendRotations = (V3[])poseRotations.Clone();
                 blendElapsed = 0f;
             }
-            airborne = source.Airborne;
+            airborne = air;
             float weight = 1f;
             if (blendPositions != null)
             {

@@ -1,14 +1,8 @@
-using BepInEx;
-using BepInEx.Bootstrap;
-using R2API;
 using RoR2;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
-using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace EclipseSkinRuntimeFix
 {

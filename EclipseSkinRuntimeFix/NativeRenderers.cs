@@ -1,7 +1,6 @@
 using RoR2;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 
 namespace EclipseSkinRuntimeFix

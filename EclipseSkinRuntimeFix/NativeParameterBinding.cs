@@ -22,7 +22,7 @@ namespace EclipseSkinRuntimeFix
                 if (n == "mdlCroco" || n == "mdlCroco(Clone)")
                 {
                     parts.Add("mdlCroco"); parts.Reverse();
-                    string p = string.Join("/", parts.ToArray());
+                    string p = string.Join("/", parts);
                     return p == "mdlCroco/CrocoMesh" || p == "mdlCroco/CrocoSpineMesh" ? p : null;
                 }
                 parts.Add(n);
@@ -34,13 +34,13 @@ namespace EclipseSkinRuntimeFix
             if (!target) throw new ArgumentException("Native renderer target missing");
             values = values ?? new T[0];
             // Exact reference matches are tried first.
-            var index = Enumerable.Where(Enumerable.Range(0, values.Length), i => renderer(values[i]) == target).ToArray();
+            var index = Enumerable.Range(0, values.Length).Where(i => renderer(values[i]) == target).ToArray();
             if (index.Length == 0)
             {
                 string path = CrocoPath(target);
                 // With no exact match, a Croco renderer can still match an entry at the same path,
                 // such as another instance of the same part.
-                if (path != null) index = Enumerable.Where(Enumerable.Range(0, values.Length), i => CrocoPath(renderer(values[i])) == path).ToArray();
+                if (path != null) index = Enumerable.Range(0, values.Length).Where(i => CrocoPath(renderer(values[i])) == path).ToArray();
             }
             // Two or more matches throw even when the lookup is optional.
             if (index.Length > 1) throw new InvalidOperationException("ACRID_NATIVE_PARAMETER_AMBIGUOUS target=" + target.name);

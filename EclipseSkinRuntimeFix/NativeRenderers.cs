@@ -75,7 +75,7 @@ namespace EclipseSkinRuntimeFix
             if (model && model.baseRendererInfos != null) foreach (var x in model.baseRendererInfos) if (x.renderer) modelRefs.Add(x.renderer);
             // Each renderer is offered by name, skin membership, model membership and its path
             // relative to the owner.
-            return Select<T>(renderers,
+            return Select(renderers,
                 x => x.name,
                 x => skinRefs.Contains(x),
                 x => modelRefs.Contains(x),

@@ -92,10 +92,10 @@ namespace EclipsePlaytestAcridE2
 
         private void PrepareTemplate(GameObject model)
         {
-            var complete = model.GetComponent<AdvancedSkinModel>();
+            var preparedModel = model.GetComponent<AdvancedSkinModel>();
             // A model that already holds a snapshot is only prepared again, as on repeat calls
             // from SyncDisplaySkins. The native capture happens once.
-            if (complete && complete.HasNativeSnapshot) { complete.Prepare(); return; }
+            if (preparedModel && preparedModel.HasNativeSnapshot) { preparedModel.Prepare(); return; }
             // Single throws unless exactly one renderer is named CrocoMesh.
             var renderer = NativeRenderers.GetSkinRenderers<SkinnedMeshRenderer>(model, true, nativeParameters).Single(r => r.name == "CrocoMesh");
             var animator = model.GetComponent<Animator>();

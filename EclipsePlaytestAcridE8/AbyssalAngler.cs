@@ -24,7 +24,7 @@ namespace EclipsePlaytestAcridE8 {
         public const string Version = "0.1.3";
         public const string SkinId = "EclipsePlaytestAcridE8AbyssalAngler";
         string registrationStage = "not-started";
-        RoR2.SkinDefParams nativeParameters;
+        SkinDefParams nativeParameters;
         [Serializable] public sealed class AssetManifest {
             public int schema;
             public string skinId;
@@ -242,7 +242,7 @@ namespace EclipsePlaytestAcridE8 {
             // A missing direct reference falls back to an Addressables load. The handle is
             // recorded before waiting, so a timeout still releases it.
             if (!parameters && baseSkin.skinDefParamsAddress != null && baseSkin.skinDefParamsAddress.RuntimeKeyIsValid()) {
-                var loadHandle = Addressables.LoadAssetAsync<RoR2.SkinDefParams>(baseSkin.skinDefParamsAddress.RuntimeKey);
+                var loadHandle = Addressables.LoadAssetAsync<SkinDefParams>(baseSkin.skinDefParamsAddress.RuntimeKey);
                 retainedAssets.Add(loadHandle);
                 while (!loadHandle.IsDone) { CheckDeadline(); yield return null; }
                 parameters = loadHandle.Result;
@@ -287,7 +287,7 @@ namespace EclipsePlaytestAcridE8 {
             // this skin.
             var spineRenderer = nativeRenderers.Single(r => r.name == "CrocoSpineMesh");
             PrepareTemplate(modelPrefab); PrepareTemplate(displayModelPrefab);
-            var displayController = displayModel.GetComponent<RoR2.ModelSkinController>() ?? displayModel.gameObject.AddComponent<RoR2.ModelSkinController>();
+            var displayController = displayModel.GetComponent<ModelSkinController>() ?? displayModel.gameObject.AddComponent<ModelSkinController>();
 
             var skinMaterial = Own(new Material(nativeMaterial) { name = "matEclipseAcridE8AbyssalAngler" });
             skinMaterial.SetTexture("_MainTex", albedo);
@@ -321,11 +321,11 @@ namespace EclipsePlaytestAcridE8 {
             // This changes the renderer info returned by the binding helper and is used only in
             // this skin's parameters.
             rendererInfo.defaultMaterial = skinMaterial; rendererInfo.defaultMaterialAddress = new AssetReferenceT<Material>(string.Empty);
-            var skinParameters = Own(ScriptableObject.CreateInstance<RoR2.SkinDefParams>());
+            var skinParameters = Own(ScriptableObject.CreateInstance<SkinDefParams>());
             skinParameters.rendererInfos = new[] { rendererInfo };
             skinParameters.meshReplacements = new[] {
-                new RoR2.SkinDefParams.MeshReplacement { renderer = renderer, mesh = mesh, meshAddress = new AssetReferenceT<Mesh>(string.Empty) },
-                new RoR2.SkinDefParams.MeshReplacement { renderer = spineRenderer, mesh = emptySpines, meshAddress = new AssetReferenceT<Mesh>(string.Empty) }
+                new SkinDefParams.MeshReplacement { renderer = renderer, mesh = mesh, meshAddress = new AssetReferenceT<Mesh>(string.Empty) },
+                new SkinDefParams.MeshReplacement { renderer = spineRenderer, mesh = emptySpines, meshAddress = new AssetReferenceT<Mesh>(string.Empty) }
             };
             var runtimeSkin = Own(ScriptableObject.CreateInstance<SkinDef>());
             runtimeSkin.name = SkinId;
@@ -361,7 +361,7 @@ namespace EclipsePlaytestAcridE8 {
 
         void LogSkinInventory() {
             if (!modelPrefab) return;
-            var controller = modelPrefab.GetComponent<RoR2.ModelSkinController>();
+            var controller = modelPrefab.GetComponent<ModelSkinController>();
             Logger.LogInfo("ACRID_E8_CATALOG stage=" + registrationStage + " skins=" + string.Join(";",
                 (controller && controller.skins != null ? controller.skins : Array.Empty<SkinDef>()).Where(s => s).Select(s => s.name)));
         }
@@ -374,11 +374,11 @@ namespace EclipsePlaytestAcridE8 {
             try {
                 if (!displayModelPrefab) throw new InvalidOperationException("Prepared animal display was destroyed");
                 PrepareTemplate(displayModelPrefab);
-                var displayController = displayModelPrefab.GetComponent<RoR2.ModelSkinController>();
+                var displayController = displayModelPrefab.GetComponent<ModelSkinController>();
                 if (!displayController) throw new InvalidOperationException("Prepared animal display controller was removed");
                 // Assumes the body controller still has its skins array, which registration
                 // guaranteed.
-                displayController.skins = (SkinDef[])modelPrefab.GetComponent<RoR2.ModelSkinController>().skins.Clone();
+                displayController.skins = (SkinDef[])modelPrefab.GetComponent<ModelSkinController>().skins.Clone();
             } catch (Exception exception) {
                 Logger.LogError("ACRID_E8_DISPLAY_FAILED " + exception);
             }
